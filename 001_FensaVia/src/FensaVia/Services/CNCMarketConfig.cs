@@ -1,3 +1,5 @@
+using System;
+
 namespace FensaVia.Services
 {
     /// <summary>
@@ -6,10 +8,13 @@ namespace FensaVia.Services
     public static class CNCMarketConfig
     {
         public const string ApiBaseUrl = "https://templates-shop.example/api";
-        public const string ApiUrl = "https://templates-shop.example/api/index.php";
+        // FENSAVIA_API_URL trỏ add-in sang máy chủ khác (ví dụ máy chủ thử trong stubs/).
+        public static readonly string ApiUrl = string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("FENSAVIA_API_URL"))
+            ? "https://templates-shop.example/api/index.php"
+            : Environment.GetEnvironmentVariable("FENSAVIA_API_URL").Trim();
         public const string ApiVirtualHost = "";
 
-        public const string AppsScriptWebAppUrl = ApiUrl;
+        public static readonly string AppsScriptWebAppUrl = ApiUrl;
         public const string AppsScriptSecret = "";
 
         public const string GoogleSheetUrl = "";
