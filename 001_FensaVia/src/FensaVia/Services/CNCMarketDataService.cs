@@ -512,38 +512,28 @@ namespace FensaVia.Services
 
         public bool CreateTopupOrder(CNCCreditPackage package, out AppsScriptApiResponse response, out string message)
         {
-            response = null;
-            if (!IsAuthenticated)
+            if (package == null && IsAuthenticated)
             {
-                message = "Vui lòng đăng nhập trước khi nạp credit.";
-                return false;
-            }
-
-            if (package == null)
-            {
+                response = null;
                 message = "Vui lòng chọn gói credit.";
                 return false;
             }
 
-            response = _api.CreateTopupOrder(_sessionToken, package.PackageId);
-            return CompleteTopupCall(response, out message);
+            return CallTopup(() => _api.CreateTopupOrder(_sessionToken, package.PackageId), out response, out message);
         }
 
         public bool GetTopupStatus(string topupId, out AppsScriptApiResponse response, out string message)
         {
-            response = null;
-            if (!IsAuthenticated)
-            {
-                message = "Vui lòng đăng nhập trước khi nạp credit.";
-                return false;
-            }
-
-            response = _api.GetTopupStatus(_sessionToken, topupId);
-            return CompleteTopupCall(response, out message);
+            return CallTopup(() => _api.GetTopupStatus(_sessionToken, topupId), out response, out message);
         }
 
         public bool CancelTopupOrder(string topupId, out AppsScriptApiResponse response, out string message)
         {
+            return CallTopup(() => _api.CancelTopupOrder(_sessionToken, topupId), out response, out message);
+        }
+
+        private bool CallTopup(Func<AppsScriptApiResponse> call, out AppsScriptApiResponse response, out string message)
+        {
             response = null;
             if (!IsAuthenticated)
             {
@@ -551,12 +541,7 @@ namespace FensaVia.Services
                 return false;
             }
 
-            response = _api.CancelTopupOrder(_sessionToken, topupId);
-            return CompleteTopupCall(response, out message);
-        }
-
-        private bool CompleteTopupCall(AppsScriptApiResponse response, out string message)
-        {
+            response = call();
             message = response.Message;
             if (response.CreditBalance.HasValue && CurrentUser != null) CurrentUser.CreditBalance = response.CreditBalance.Value;
             return response.Success;
