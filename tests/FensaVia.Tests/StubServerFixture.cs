@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
 using System.Web.Script.Serialization;
 using FensaVia.Models;
 using FensaVia.Services;
@@ -76,8 +73,7 @@ namespace FensaVia.Tests
 
         public static string Hash(string password)
         {
-            using (SHA256 sha = SHA256.Create())
-                return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(password)).Select(b => b.ToString("x2")));
+            return LocalAccountStorage.Sha256(password);
         }
 
         public static string TempFile(string name)

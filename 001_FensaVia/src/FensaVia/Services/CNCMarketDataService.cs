@@ -4,8 +4,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using FensaVia.Models;
 
@@ -255,7 +253,7 @@ namespace FensaVia.Services
                 DisplayName = displayName,
                 Phone = phone,
                 Email = email,
-                PasswordHash = HashPassword(password),
+                PasswordHash = LocalAccountStorage.Sha256(password),
                 CreditBalance = 0,
                 DeviceLimit = 2,
                 DownloadFolder = DownloadFolder
@@ -351,7 +349,7 @@ namespace FensaVia.Services
                 return false;
             }
 
-            AppsScriptApiResponse response = _api.ResetPassword(identifier, code, HashPassword(newPassword));
+            AppsScriptApiResponse response = _api.ResetPassword(identifier, code, LocalAccountStorage.Sha256(newPassword));
             message = response.Message;
             return response.Success;
         }
@@ -636,16 +634,6 @@ namespace FensaVia.Services
         {
             return file.FormatChips.Any(x => string.Equals(x.Trim().TrimStart('.'), format, StringComparison.OrdinalIgnoreCase))
                 || string.Equals(file.MainExtension, "." + format, StringComparison.OrdinalIgnoreCase);
-        }
-
-        private static string HashPassword(string password)
-        {
-            using (SHA256 sha = SHA256.Create())
-            {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? string.Empty))) sb.Append(b.ToString("x2"));
-                return sb.ToString();
-            }
         }
     }
 }

@@ -366,7 +366,7 @@ namespace FensaVia.Services
             return "CNC-" + Sha256(raw).Substring(0, 24).ToUpperInvariant();
         }
 
-        private static string Sha256(string value)
+        internal static string Sha256(string value)
         {
             using (SHA256 sha = SHA256.Create())
             {
