@@ -54,7 +54,7 @@ namespace FensaVia.Services
                 }
 
                 data = snapshot.ToMarketData();
-                data.Warnings.Add("Đang dùng dữ liệu cache lưu lúc " + snapshot.CachedAt.ToString("dd/MM/yyyy HH:mm") + ".");
+                data.Warnings.Add("Đang dùng dữ liệu cache lưu lúc " + snapshot.CachedAt.ToLocalTime().ToString("dd/MM/yyyy HH:mm") + ".");
                 message = "Đã nạp dữ liệu cache.";
                 return true;
             }
@@ -150,14 +150,16 @@ namespace FensaVia.Services
             if (!IsHttpUrl(source))
                 return string.Empty;
 
-            if (!seen.Add(source))
-                return string.Empty;
+            bool alreadyTried = !seen.Add(source);
 
             string extension = GetSafeImageExtension(source);
             string localPath = Path.Combine(PreviewCacheFolder, Sha1(source) + extension);
 
             if (File.Exists(localPath) && new FileInfo(localPath).Length > 0)
                 return localPath;
+
+            if (alreadyTried)
+                return string.Empty;
 
             try
             {

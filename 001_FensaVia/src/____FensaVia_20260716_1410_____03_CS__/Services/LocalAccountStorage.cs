@@ -176,7 +176,7 @@ namespace FensaVia.Services
         {
             if (info == null) return;
             info.DeviceId = GetDeviceId();
-            info.SavedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+            if (string.IsNullOrWhiteSpace(info.SavedAtUtc)) info.SavedAtUtc = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
             string json = Json.Serialize(info);
             byte[] plainBytes = Encoding.UTF8.GetBytes(json);
             byte[] protectedBytes = ProtectedData.Protect(plainBytes, GetEntropy(), DataProtectionScope.CurrentUser);
@@ -228,7 +228,9 @@ namespace FensaVia.Services
                     return null;
 
                 // 이전 v1 entropy로 기기 저장된 파일은 읽힌 뒤 v2 entropy로 다시 저장합니다.
-                try { Save(info); } catch { }
+                bool savedWithV2 = false;
+                try { ProtectedData.Unprotect(protectedBytes, GetEntropy(), DataProtectionScope.CurrentUser); savedWithV2 = true; } catch { }
+                if (!savedWithV2) { try { Save(info); } catch { } }
                 return info;
             }
             catch

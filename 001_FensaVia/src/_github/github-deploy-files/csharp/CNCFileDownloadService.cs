@@ -204,6 +204,13 @@ namespace FensaVia.Services
             var trimmed = value.Trim();
             if (Regex.IsMatch(trimmed, @"^[A-Za-z0-9_-]{20,}$")) return trimmed;
 
+            // Chỉ đọc mã file từ link Google; link tải trực tiếp của máy chủ khác được giữ nguyên.
+            Uri uri;
+            if (Uri.TryCreate(trimmed, UriKind.Absolute, out uri) && uri.Scheme.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                && !string.Equals(uri.Host, "google.com", StringComparison.OrdinalIgnoreCase)
+                && !uri.Host.EndsWith(".google.com", StringComparison.OrdinalIgnoreCase))
+                return string.Empty;
+
             var match = Regex.Match(trimmed, @"/d/([A-Za-z0-9_-]+)", RegexOptions.IgnoreCase);
             if (match.Success) return match.Groups[1].Value;
 
