@@ -217,7 +217,8 @@ namespace FensaVia.Services
             try
             {
                 byte[] protectedBytes = File.ReadAllBytes(path);
-                string json = UnprotectToString(protectedBytes);
+                bool savedWithLegacyEntropy;
+                string json = UnprotectToString(protectedBytes, out savedWithLegacyEntropy);
                 if (string.IsNullOrWhiteSpace(json)) return null;
                 RememberedLoginInfo info = Json.Deserialize<RememberedLoginInfo>(json);
                 if (info == null) return null;
@@ -228,9 +229,7 @@ namespace FensaVia.Services
                     return null;
 
                 // 이전 v1 entropy로 기기 저장된 파일은 읽힌 뒤 v2 entropy로 다시 저장합니다.
-                bool savedWithV2 = false;
-                try { ProtectedData.Unprotect(protectedBytes, GetEntropy(), DataProtectionScope.CurrentUser); savedWithV2 = true; } catch { }
-                if (!savedWithV2) { try { Save(info); } catch { } }
+                if (savedWithLegacyEntropy) { try { Save(info); } catch { } }
                 return info;
             }
             catch
@@ -239,8 +238,9 @@ namespace FensaVia.Services
             }
         }
 
-        private static string UnprotectToString(byte[] protectedBytes)
+        private static string UnprotectToString(byte[] protectedBytes, out bool usedLegacyEntropy)
         {
+            usedLegacyEntropy = false;
             foreach (byte[] entropy in GetEntropyCandidates())
             {
                 try
@@ -249,6 +249,8 @@ namespace FensaVia.Services
                     return Encoding.UTF8.GetString(plainBytes);
                 }
                 catch { }
+                // Entropy v2 được thử đầu tiên; mọi entropy sau đó là entropy cũ.
+                usedLegacyEntropy = true;
             }
             return string.Empty;
         }
