@@ -75,7 +75,7 @@ namespace FensaVia
             if (msg == WM_GETDLGCODE)
             {
                 handled = true;
-                return new IntPtr(WM_GETDLGCODE);
+                return new IntPtr(DLGC_WANTARROWS | DLGC_WANTTAB | DLGC_WANTALLKEYS | DLGC_WANTCHARS);
             }
 
             return IntPtr.Zero;
