@@ -134,10 +134,10 @@ namespace FensaVia
 
         private void ApplyEnabledState()
         {
-            bool nextBusy = !_isBusy;
+            bool notBusy = !_isBusy;
             bool sendingDisabled = _resendEnableAt.HasValue && DateTime.Now < _resendEnableAt.Value;
-            RequestCodeButton.IsEnabled = nextBusy && !sendingDisabled;
-            ResetPasswordButton.IsEnabled = nextBusy;
+            RequestCodeButton.IsEnabled = notBusy && !sendingDisabled;
+            ResetPasswordButton.IsEnabled = notBusy;
 
             if (sendingDisabled)
             {

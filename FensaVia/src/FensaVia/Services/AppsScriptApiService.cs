@@ -192,12 +192,11 @@ namespace FensaVia.Services
             try
             {
                 var body = _json.Serialize(payload);
-                string response;
                 var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 headers["Content-Type"] = "application/json; charset=utf-8";
                 headers["User-Agent"] = "FensaVia/1.1";
 
-                response = NetworkBridgeClient.UploadString(_apiUrl, "POST", body, headers, RequestTimeoutMilliseconds);
+                string response = NetworkBridgeClient.UploadString(_apiUrl, "POST", body, headers, RequestTimeoutMilliseconds);
 
                 result.RawResponse = response ?? string.Empty;
 
@@ -387,25 +386,25 @@ namespace FensaVia.Services
 
             foreach (var item in items)
             {
-                var fileMap = item as Dictionary<string, object>;
-                if (fileMap == null) { continue; }
-                var userId = GetString(fileMap, "user_id");
-                var fileId = GetString(fileMap, "file_id");
+                var purchaseMap = item as Dictionary<string, object>;
+                if (purchaseMap == null) { continue; }
+                var userId = GetString(purchaseMap, "user_id");
+                var fileId = GetString(purchaseMap, "file_id");
                 if (string.IsNullOrWhiteSpace(userId) || string.IsNullOrWhiteSpace(fileId)) { continue; }
                 purchases.Add(new CNCPurchase
                 {
-                    PurchaseId = GetString(fileMap, "purchase_id"),
+                    PurchaseId = GetString(purchaseMap, "purchase_id"),
                     UserId = userId,
                     FileId = fileId,
-                    PriceCredit = GetNullableInt(fileMap, "price_credit") ?? 0,
-                    BeforeCredit = GetNullableInt(fileMap, "before_credit") ?? 0,
-                    AfterCredit = GetNullableInt(fileMap, "after_credit") ?? 0,
-                    Status = string.IsNullOrWhiteSpace(GetString(fileMap, "status")) ? "success" : GetString(fileMap, "status"),
-                    CreatedAt = ParseDate(GetString(fileMap, "created_at"), DateTime.Now),
-                    DownloadCount = GetNullableInt(fileMap, "download_count") ?? 0,
-                    MaxDownloads = GetNullableInt(fileMap, "max_downloads") ?? 10,
-                    RemainingDownloads = GetNullableInt(fileMap, "remaining_downloads") ?? 0,
-                    LastDownloadAt = ParseNullableDate(GetString(fileMap, "last_download_at"))
+                    PriceCredit = GetNullableInt(purchaseMap, "price_credit") ?? 0,
+                    BeforeCredit = GetNullableInt(purchaseMap, "before_credit") ?? 0,
+                    AfterCredit = GetNullableInt(purchaseMap, "after_credit") ?? 0,
+                    Status = string.IsNullOrWhiteSpace(GetString(purchaseMap, "status")) ? "success" : GetString(purchaseMap, "status"),
+                    CreatedAt = ParseDate(GetString(purchaseMap, "created_at"), DateTime.Now),
+                    DownloadCount = GetNullableInt(purchaseMap, "download_count") ?? 0,
+                    MaxDownloads = GetNullableInt(purchaseMap, "max_downloads") ?? 10,
+                    RemainingDownloads = GetNullableInt(purchaseMap, "remaining_downloads") ?? 0,
+                    LastDownloadAt = ParseNullableDate(GetString(purchaseMap, "last_download_at"))
                 });
             }
         }
