@@ -65,27 +65,27 @@ namespace FensaVia
         {
             try
             {
-                string dir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? string.Empty;
-                string candidate1 = System.IO.Path.Combine(dir, "Logo.png");
-                string candidate2 = System.IO.Path.Combine(dir, "Resource", "Logo.png");
+                string dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? string.Empty;
+                string logoBesideDll = Path.Combine(dir, "Logo.png");
+                string logoInResourceFolder = Path.Combine(dir, "Resource", "Logo.png");
 
-                System.Uri logoUri;
-                if (System.IO.File.Exists(candidate1))
+                Uri logoUri;
+                if (File.Exists(logoBesideDll))
                 {
-                    logoUri = new System.Uri(candidate1, System.UriKind.Absolute);
+                    logoUri = new Uri(logoBesideDll, UriKind.Absolute);
                 }
-                else if (System.IO.File.Exists(candidate2))
+                else if (File.Exists(logoInResourceFolder))
                 {
-                    logoUri = new System.Uri(candidate2, System.UriKind.Absolute);
+                    logoUri = new Uri(logoInResourceFolder, UriKind.Absolute);
                 }
                 else
                 {
-                    logoUri = new System.Uri("pack://application:,,,/FensaVia;component/Resource/Logo.png", System.UriKind.Absolute);
+                    logoUri = new Uri("pack://application:,,,/FensaVia;component/Resource/Logo.png", UriKind.Absolute);
                 }
 
-                var bmp = new System.Windows.Media.Imaging.BitmapImage();
+                var bmp = new BitmapImage();
                 bmp.BeginInit();
-                bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                bmp.CacheOption = BitmapCacheOption.OnLoad;
                 bmp.UriSource = logoUri;
                 bmp.EndInit();
                 bmp.Freeze();
@@ -214,10 +214,9 @@ namespace FensaVia
                     return;
                 }
 
-                CNCMarketUI content = new CNCMarketUI(_cdrApp);
-                content.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                content.ShowInTaskbar = true;
-                _marketWindow = content;
+                _marketWindow = new CNCMarketUI(_cdrApp);
+                _marketWindow.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                _marketWindow.ShowInTaskbar = true;
                 _marketWindow.Closed += (s, args) =>
                 {
                     _marketWindow = null;

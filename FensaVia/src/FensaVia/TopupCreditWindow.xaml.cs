@@ -353,7 +353,7 @@ namespace FensaVia
                 QrFallbackText.Visibility = Visibility.Visible;
             }
         }
-        private System.Windows.Media.Imaging.BitmapSource CreateLocalVietQrImage()
+        private BitmapSource CreateLocalVietQrImage()
         {
             var bankCode = !string.IsNullOrWhiteSpace(_bankCode) ? _bankCode : GetSettingAny("ACB", "topup_bank_code", "bank_code");
             var accountNumber = !string.IsNullOrWhiteSpace(_bankAccountNumber) && _bankAccountNumber != "Chưa cấu hình"

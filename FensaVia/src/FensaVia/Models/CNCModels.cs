@@ -490,7 +490,7 @@ namespace FensaVia.Models
                     return string.IsNullOrWhiteSpace(ext) ? ".cdr" : "." + ext;
                 }
 
-                string first = System.Linq.Enumerable.FirstOrDefault(FormatChips);
+                string first = FormatChips.FirstOrDefault();
                 if (string.IsNullOrWhiteSpace(first)) return ".cdr";
                 return "." + first.Trim().Trim('.').ToLowerInvariant();
             }

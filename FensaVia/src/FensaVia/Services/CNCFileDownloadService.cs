@@ -156,7 +156,7 @@ namespace FensaVia.Services
             {
                 AddUnique(urls, BuildGoogleDriveDirectUrl(driveId));
                 AddUnique(urls, BuildGoogleDriveUcUrl(driveId));
-                AddUnique(urls, ("https://drive.google.com/uc?export=download&confirm=t&id=" + Uri.EscapeDataString(driveId)));
+                AddUnique(urls, "https://drive.google.com/uc?export=download&confirm=t&id=" + Uri.EscapeDataString(driveId));
             }
 
             var normalized = NormalizeDriveUrl(trimmed);
