@@ -9,7 +9,7 @@ namespace FensaVia
 {
     public partial class ToolbarUI : UserControl
     {
-        // Biến chứa đối tượng Corel App được truyền từ file Connect.cs sang
+        // Đối tượng Application mà CorelDRAW truyền vào constructor
         private dynamic _cdrApp;
 
         private const string DockerGuid = "28217FDF-D697-4C06-81EA-044C0049C066";

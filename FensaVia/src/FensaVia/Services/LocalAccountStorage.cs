@@ -228,7 +228,7 @@ namespace FensaVia.Services
                     !string.Equals(info.DeviceId, currentDeviceId, StringComparison.OrdinalIgnoreCase))
                     return null;
 
-                // 이전 v1 entropy로 기기 저장된 파일은 읽힌 뒤 v2 entropy로 다시 저장합니다.
+                // File lưu bằng entropy v1 cũ được lưu lại bằng entropy v2 sau khi đọc.
                 if (savedWithLegacyEntropy) { try { Save(info); } catch { } }
                 return info;
             }
@@ -351,7 +351,7 @@ namespace FensaVia.Services
 
         private static string BuildLegacyDeviceId()
         {
-            // 과거 버전 호환용입니다. 새 저장 ID는 실행 경로와 무관하게 유지됩니다.
+            // Giữ tương thích với phiên bản cũ. ID đã lưu được giữ nguyên, không phụ thuộc đường dẫn chạy.
             string machineGuid = string.Empty;
             try
             {
